@@ -1,0 +1,23 @@
+using System.Resources;
+using System.Reflection;
+using System.Data.SqlClient;
+
+using ILVSLib;
+using ILVSLib.Datastores;
+
+namespace ixroVio
+{
+	public static class bririzoServerCommon
+	{
+		private static ResourceManager fRsrcManager;
+		public static ResourceManager ResourceManager
+		{
+			get
+			{
+				if (fRsrcManager == null)
+					fRsrcManager = new ResourceManager("ixroVio.bririzoServerResources", Assembly.GetExecutingAssembly());
+				return fRsrcManager;
+			}
+		}
+	}
+}
