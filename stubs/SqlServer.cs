@@ -36,7 +36,7 @@ namespace SqlServerStandIn
         /// <summary>Starts a server on the data folder, on the port given or a free one.</summary>
         public static SqlServer Start(string dataFolder, int port = 0)
         {
-            SqlRegistered();
+            RegisterFunctions();
             var server = new SqlServer(dataFolder, port);
             lock (running)
                 running[server.Address] = server;
@@ -91,6 +91,9 @@ namespace SqlServerStandIn
         /// <summary>Runs one T-SQL statement (IF [NOT] EXISTS (...) statement included); returns the rows affected.</summary>
         public static int Execute(SqliteConnection connection, SqliteTransaction txn, string sql)
         {
+            Match alter = Regex.Match(Translate(sql), @"^\s*ALTER\s+TABLE\s+\[?(\w+)\]?\s+ALTER\s+COLUMN\s+\[?(\w+)\]?\s+(.*?)\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            if (alter.Success)
+                return AlterColumn(connection, txn, alter.Groups[1].Value, alter.Groups[2].Value, alter.Groups[3].Value);
             Match m = Regex.Match(sql, @"^\s*IF\s+(NOT\s+)?EXISTS\s*\(", RegexOptions.IgnoreCase);
             if (!m.Success)
                 using (var cmd = Command(connection, txn, sql))
@@ -104,8 +107,23 @@ namespace SqlServerStandIn
             return Execute(connection, txn, sql.Substring(end));
         }
 
+        /// <summary>SQLite keeps any value in any column: altering a column changes only its declaration.</summary>
+        static int AlterColumn(SqliteConnection connection, SqliteTransaction txn, string table, string column, string definition)
+        {
+            using (var cmd = new SqliteCommand("Select sql From sqlite_master Where type = 'table' and name = @table", connection, txn))
+            {
+                cmd.Parameters.AddWithValue("@table", table);
+                string create = Regex.Replace((string)cmd.ExecuteScalar(), @"(?<=[(,]\s*)(\[?" + Regex.Escape(column) + @"\]?)\s+[^,\r\n]*", "$1 " + definition, RegexOptions.IgnoreCase);
+                cmd.CommandText = "PRAGMA schema_version";
+                long version = Convert.ToInt64(cmd.ExecuteScalar());
+                cmd.CommandText = "PRAGMA writable_schema = ON; Update sqlite_master Set sql = @sql Where type = 'table' and name = @table; PRAGMA schema_version = " + (version + 1) + "; PRAGMA writable_schema = OFF";
+                cmd.Parameters.AddWithValue("@sql", create);
+                return cmd.ExecuteNonQuery();
+            }
+        }
+
         static bool registered;
-        static void SqlRegistered()
+        static void RegisterFunctions()
         {
             if (registered)
                 return;

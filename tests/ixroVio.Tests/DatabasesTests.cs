@@ -12,7 +12,9 @@ namespace ixroVio.Tests
         {
             var host = new Host();
             Assert.True(host.Users.Datastore.TableExists("alcUserSettings"));
-            host.Users.Datastore.ExecMultipleScripts("Alter Table alcUL Drop Column ULFlag GO\nDrop Table alcGroups GO\nDrop Table alcSettingCodes GO\nDrop Table alcUserGroups GO\nDrop Table alcUserSettings");
+            host.Users.Datastore.ExecMultipleScripts(
+                "Alter Table alcUL Drop Column ULFlag GO\nDrop Table alcGroups GO\nDrop Table alcSettingCodes GO\nDrop Table alcUserGroups GO\nDrop Table alcUserSettings GO\n" +
+                "Drop Table alcAMUsers GO\nCreate Table alcAMUsers (UserGID [uniqueidentifier], UserId [nvarchar](50) NOT NULL, Name [nvarchar](256))");
 
             var users = new bririzoServerApplicationManagementHostServices(host.Spec);
             users.CheckDatabase();
@@ -21,6 +23,7 @@ namespace ixroVio.Tests
             Assert.True(users.Datastore.ColumnExists("alcUL", "ULFlag"));
             Assert.True(users.Datastore.TableExists("alcGroups"));
             Assert.True(users.Datastore.TableExists("alcUserSettings"));
+            Assert.Equal(256, users.Datastore.Column("alcAMUsers", "UserId")["CHARACTER_MAXIMUM_LENGTH"]);
         }
 
         [Fact]
