@@ -295,8 +295,9 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception)
             {
+                // the session ends: the client sees its connection closed
             }
             finally
             {
