@@ -237,9 +237,10 @@ namespace HostServices
         {
             int current;
             int.TryParse(Status("DBSVersionV2"), out current);
-            for (int i = current; i < V2Steps.Length; i++)
+            bririzoDBUpdate[] steps = V2Steps;
+            for (int i = current; i < steps.Length; i++)
             {
-                V2Steps[i]();
+                steps[i]();
                 SetStatus(Datastore, "DBSVersionV2", i + 1);
                 Datastore.ClearSchemaTables();
             }

@@ -65,10 +65,16 @@ namespace ILVSLib.Datastores
             get { return connection ?? (connection = SqlServer.Open(FileOf(Catalog))); }
         }
 
+        /// <summary>The transaction's connection, or the datastore's own when there is none.</summary>
+        SqliteConnection ConnectionOf(SqliteTransaction txn)
+        {
+            return txn != null ? txn.Connection : Connection;
+        }
+
         SqliteCommand Command(string sql, object txn)
         {
             var t = txn as SqliteTransaction;
-            return SqlServer.Command(t != null ? t.Connection : Connection, t, sql);
+            return SqlServer.Command(ConnectionOf(t), t, sql);
         }
 
         public bool DBExists(string name)
@@ -84,7 +90,7 @@ namespace ILVSLib.Datastores
         public int ExecScript(string script, object txn = null)
         {
             var t = txn as SqliteTransaction;
-            return SqlServer.Execute(t != null ? t.Connection : Connection, t, script);
+            return SqlServer.Execute(ConnectionOf(t), t, script);
         }
 
         static string[] Split(string script, string separator)

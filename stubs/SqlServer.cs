@@ -91,20 +91,25 @@ namespace SqlServerStandIn
         /// <summary>Runs one T-SQL statement (IF [NOT] EXISTS (...) statement included); returns the rows affected.</summary>
         public static int Execute(SqliteConnection connection, SqliteTransaction txn, string sql)
         {
-            Match alter = Regex.Match(Translate(sql), @"^\s*ALTER\s+TABLE\s+\[?(\w+)\]?\s+ALTER\s+COLUMN\s+\[?(\w+)\]?\s+(.*?)\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            return Run(connection, txn, Translate(sql));
+        }
+
+        static int Run(SqliteConnection connection, SqliteTransaction txn, string sql)
+        {
+            Match alter = Regex.Match(sql, @"^\s*ALTER\s+TABLE\s+\[?(\w+)\]?\s+ALTER\s+COLUMN\s+\[?(\w+)\]?\s+(.*?)\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (alter.Success)
                 return AlterColumn(connection, txn, alter.Groups[1].Value, alter.Groups[2].Value, alter.Groups[3].Value);
             Match m = Regex.Match(sql, @"^\s*IF\s+(NOT\s+)?EXISTS\s*\(", RegexOptions.IgnoreCase);
             if (!m.Success)
-                using (var cmd = Command(connection, txn, sql))
+                using (var cmd = new SqliteCommand(sql, connection, txn))
                     return cmd.ExecuteNonQuery();
             int end = m.Length;
             for (int depth = 1; depth > 0; end++)
                 depth += sql[end] == '(' ? 1 : sql[end] == ')' ? -1 : 0;
-            using (var cmd = Command(connection, txn, "SELECT EXISTS(" + sql.Substring(m.Length, end - 1 - m.Length) + ")"))
+            using (var cmd = new SqliteCommand("SELECT EXISTS(" + sql.Substring(m.Length, end - 1 - m.Length) + ")", connection, txn))
                 if ((Convert.ToInt64(cmd.ExecuteScalar()) != 0) == m.Groups[1].Success)
                     return 0;
-            return Execute(connection, txn, sql.Substring(end));
+            return Run(connection, txn, sql.Substring(end));
         }
 
         /// <summary>SQLite keeps any value in any column: altering a column changes only its declaration.</summary>
