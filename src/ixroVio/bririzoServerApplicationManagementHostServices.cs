@@ -1,23 +1,11 @@
 using System;
-using System.Windows.Forms;
+using System.Data;
 using System.Data.SqlClient;
-using Datastore = ILVSLib.Datastores.Datastore;
-using Datastores = ILVSLib.Datastores.Datastores;
-using DataRow = System.Data.DataRow;
-using DataTable = System.Data.DataTable;
-using SQLServerDatastore = ILVSLib.Datastores.SQLServerDatastore;
-using MemoryStream = System.IO.MemoryStream;
-using ConnectionType = ILVSLib.Datastores.ConnectionType;
-using DataRowState = System.Data.DataRowState;
-using Convert = System.Convert;
-using Guid = System.Guid;
-using File = System.IO.File;
-using OnRowUpdating = ILVSLib.Datastores.OnRowUpdating;
-using OnRowUpdated = ILVSLib.Datastores.OnRowUpdated;
-using DatastoreSpecBase = ILVSLib.Datastores.DatastoreSpecBase;
-using Activatar = ILVSLib.ilLIB;
-using LicenseController = Licensing.LicenseController;
+using System.IO;
 using HostServices;
+using ILVSLib;
+using ILVSLib.Datastores;
+using Licensing;
 
 
 namespace ixroVio
@@ -87,7 +75,7 @@ namespace ixroVio
             {
                 if (m_Datastore == null)
                 {
-                    m_Datastore = Datastores.CreateDatastore(Activatar.WriteToken("Initial catalog", ConStr, UsersDataStoreName, ";"), ConnectionType.SQLServer);
+                    m_Datastore = Datastores.CreateDatastore(ilLIB.WriteToken("Initial catalog", ConStr, UsersDataStoreName, ";"), ConnectionType.SQLServer);
                     PrepareDB();
                 }
                 return m_Datastore;
@@ -110,7 +98,7 @@ namespace ixroVio
 
         protected virtual string UsersDataStoreName
         {
-            get { return Activatar.AppFlags.CommonDB ? dsSpec.DBName : "bririzoUsers"; }
+            get { return ilLIB.AppFlags.CommonDB ? dsSpec.DBName : "bririzoUsers"; }
         }
 
         public string ConStr
@@ -146,7 +134,7 @@ namespace ixroVio
                 string.Format(
                 "Insert Into alcUL (ULGID,ULLA,ULFlag) Values ('{0}',GETDATE(),{1})", SqlQuote(userGID), isConcurrent ? 0 : 1);
             if (!(ControlAccessDatastore.ExecScript(sqlUserFlag) > 0))
-                Activatar.MessageExceptionRsrc("UserAlreadyConnected");
+                ilLIB.MessageExceptionRsrc("UserAlreadyConnected");
             if (!isConcurrent || !checkUsersAllowed)
                 return;
             DataTable dtConUsers = ControlAccessDatastore.CreateAndLoadDatatable(
@@ -155,7 +143,7 @@ namespace ixroVio
             {
                 try
                 {
-                    Activatar.MessageExceptionRsrc("MaxUsersNoReached");
+                    ilLIB.MessageExceptionRsrc("MaxUsersNoReached");
                 }
                 catch
                 {
@@ -169,17 +157,17 @@ namespace ixroVio
 
         public override void UserLogout()
         {
-            if (Activatar.AppFlags.UserGID == Guid.Empty.ToString() || Activatar.AppFlags.UserGID == "")
+            if (ilLIB.AppFlags.UserGID == Guid.Empty.ToString() || ilLIB.AppFlags.UserGID == "")
                 return;
-            string sqlUserFlag = String.Format("Delete From alcUL Where ULGID = '{0}' GO\r Delete From alcObjectsInUse Where UserId = '{0}'", SqlQuote(Activatar.AppFlags.UserGID));
+            string sqlUserFlag = String.Format("Delete From alcUL Where ULGID = '{0}' GO\r Delete From alcObjectsInUse Where UserId = '{0}'", SqlQuote(ilLIB.AppFlags.UserGID));
             ControlAccessDatastore.ExecMultipleScripts(sqlUserFlag, null);
         }
 
         public override void UserIsAlive()
         {
-            if (Activatar.AppFlags.UserGID == Guid.Empty.ToString())
+            if (ilLIB.AppFlags.UserGID == Guid.Empty.ToString())
                 return;
-            string sqlUserFlag = String.Format("Update alcUL Set ULLA = GETDATE() Where ULGID = '{0}'", SqlQuote(Activatar.AppFlags.UserGID));
+            string sqlUserFlag = String.Format("Update alcUL Set ULLA = GETDATE() Where ULGID = '{0}'", SqlQuote(ilLIB.AppFlags.UserGID));
             ControlAccessDatastore.ExecScript(sqlUserFlag);
         }
 
@@ -187,7 +175,7 @@ namespace ixroVio
         {
             string sql = "IF NOT EXISTS (SELECT * FROM alcAMUsers)\r\n" +
                 String.Format(
-                "Insert Into alcAMUsers (UserGID,UserId,Name,Password) Values ('{0}','{1}','{1}','{2}')", ILStandardLIB.ilStandardLIB.AdminGID, SqlQuote(Activatar.AppFlags.AdminId), SqlQuote(Activatar.EncryptPassword(Activatar.AppFlags.AdminPassword)));
+                "Insert Into alcAMUsers (UserGID,UserId,Name,Password) Values ('{0}','{1}','{1}','{2}')", ILStandardLIB.ilStandardLIB.AdminGID, SqlQuote(ilLIB.AppFlags.AdminId), SqlQuote(ilLIB.EncryptPassword(ilLIB.AppFlags.AdminPassword)));
             Datastore.ExecScript(sql);
         }
 
@@ -290,11 +278,11 @@ namespace ixroVio
             byte[] bValue = ms.ToArray();
             string sCodeId = GetSettingCodeId(settingCode);
             DataTable dtSetting = ControlAccessDatastore.CreateAndLoadDatatable("UserSetting", String.Format(
-                "Select * From alcUserSettings Where (UserId = '{0}') and (SettingId = '{1}')", SqlQuote(Activatar.AppFlags.UserGID), SqlQuote(sCodeId)));
+                "Select * From alcUserSettings Where (UserId = '{0}') and (SettingId = '{1}')", SqlQuote(ilLIB.AppFlags.UserGID), SqlQuote(sCodeId)));
             if (dtSetting.Rows.Count == 0)
             {
                 DataRow newSetting = dtSetting.NewRow();
-                newSetting["UserId"] = Activatar.AppFlags.UserGID;
+                newSetting["UserId"] = ilLIB.AppFlags.UserGID;
                 newSetting["SettingId"] = sCodeId;
                 newSetting["Value"] = bValue;
                 dtSetting.Rows.Add(newSetting);
@@ -312,7 +300,7 @@ namespace ixroVio
         {
             string sCodeId = GetSettingCodeId(settingCode);
             DataTable dtSetting = ControlAccessDatastore.CreateAndLoadDatatable("UserSetting", String.Format(
-                "Select * From alcUserSettings Where (UserId = '{0}') and (SettingId = '{1}')", SqlQuote(Activatar.AppFlags.UserGID), SqlQuote(sCodeId)));
+                "Select * From alcUserSettings Where (UserId = '{0}') and (SettingId = '{1}')", SqlQuote(ilLIB.AppFlags.UserGID), SqlQuote(sCodeId)));
             if (dtSetting.Rows.Count == 1)
             {
                 byte[] bValue = (byte[])(dtSetting.Rows[0]["Value"]);
@@ -325,7 +313,7 @@ namespace ixroVio
         public override void DeleteSetting(string subkey)
         {
             string deleteStmt = String.Format("Delete From alcUserSettings "
-                + " Where (UserId = '{0}') and (SettingId In (Select Id From alcSettingCodes Where Code like '{1}%'))", SqlQuote(Activatar.AppFlags.UserGID), SqlQuote(subkey));
+                + " Where (UserId = '{0}') and (SettingId In (Select Id From alcSettingCodes Where Code like '{1}%'))", SqlQuote(ilLIB.AppFlags.UserGID), SqlQuote(subkey));
             ControlAccessDatastore.ExecScript(deleteStmt);
         }
     }
