@@ -11,7 +11,7 @@ using SqlServerStandIn;
 
 namespace ILVSLib.Datastores
 {
-    public enum ConnectionType { SqlServer, SQLServer = SqlServer, Server = SqlServer }
+    public enum ConnectionType { SQLServer }
 
     public delegate void OnRowUpdating(RowUpdatingEventArgs e, object txn);
     public delegate void OnRowUpdated(RowUpdatedEventArgs e, object txn);

@@ -21,7 +21,7 @@ namespace ixroVio
 				if (m_Datastore == null)
 				{
 					// Catalog yoksa açılsın diye
-					m_Datastore = Datastores.CreateDatastore(ilLIB.WriteToken("Initial catalog", ConStr, LibraryDBName, ";"), ConnectionType.Server);
+					m_Datastore = Datastores.CreateDatastore(ilLIB.WriteToken("Initial catalog", ConStr, LibraryDBName, ";"), ConnectionType.SQLServer);
 					PrepareDB();
 				}
 				return m_Datastore;

@@ -338,7 +338,7 @@ namespace ixroVio
             {
                 if (m_Datastore == null)
                 {
-                    m_Datastore = Datastores.CreateDatastore(ConStr, ConnectionType.SqlServer);
+                    m_Datastore = Datastores.CreateDatastore(ConStr, ConnectionType.SQLServer);
                     InitializeProjectsDatabase(m_Datastore);
                 }
 
