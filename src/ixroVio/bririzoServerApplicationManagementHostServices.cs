@@ -138,7 +138,7 @@ namespace ixroVio
             if (!isConcurrent || !checkUsersAllowed)
                 return;
             DataTable dtConUsers = ControlAccessDatastore.CreateAndLoadDatatable(
-                "UsersLogged", String.Format("Select count(*) From alcUL Where ULFlag = 0"));
+                "UsersLogged", "Select count(*) From alcUL Where ULFlag = 0");
             if (Convert.ToInt32(dtConUsers.Rows[0][0]) > LicenseController.LicCtrl.PrdctInfo.GetConcurrentUsersNo())
             {
                 try
@@ -209,7 +209,7 @@ namespace ixroVio
 
         protected override void CommitObjectsTrans(Object txn, bool removeGlobalLock)
         {
-            if (txn is SqlTransaction)
+            if (txn is SqlTransaction transaction)
             {
                 try
                 {
@@ -218,9 +218,9 @@ namespace ixroVio
                 }
                 finally
                 {
-                    SqlConnection connection = (txn as SqlTransaction).Connection;
-                    (txn as SqlTransaction).Commit();
-                    (txn as SqlTransaction).Dispose();
+                    SqlConnection connection = transaction.Connection;
+                    transaction.Commit();
+                    transaction.Dispose();
                     connection.Close();
                 }
             }
@@ -228,7 +228,7 @@ namespace ixroVio
 
         protected override void RollbackObjectsTrans(Object txn, bool removeGlobalLock)
         {
-            if (txn is SqlTransaction)
+            if (txn is SqlTransaction transaction)
             {
                 try
                 {
@@ -237,9 +237,9 @@ namespace ixroVio
                 }
                 finally
                 {
-                    SqlConnection connection = (txn as SqlTransaction).Connection;
-                    (txn as SqlTransaction).Rollback();
-                    (txn as SqlTransaction).Dispose();
+                    SqlConnection connection = transaction.Connection;
+                    transaction.Rollback();
+                    transaction.Dispose();
                     connection.Close();
                 }
             }

@@ -1,9 +1,5 @@
 using System.Resources;
 using System.Reflection;
-using System.Data.SqlClient;
-
-using ILVSLib;
-using ILVSLib.Datastores;
 
 namespace ixroVio
 {

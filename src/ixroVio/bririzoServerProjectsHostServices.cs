@@ -467,10 +467,7 @@ namespace ixroVio
             using (DataTable dt = Datastore.CreateAndLoadDatatable("Proj", String.Format("Select ProjGID From alcPMProjects Where (ProjCode = N'{0}')", SqlText(projCode))))
             {
                 if (dt.Rows.Count >= 1)
-                {
-                    Guid projGID = new Guid(dt.Rows[0]["ProjGID"].ToString());
-                    return projGID;
-                }
+                    return new Guid(dt.Rows[0]["ProjGID"].ToString());
             }
 
             return Guid.Empty;
@@ -525,7 +522,7 @@ namespace ixroVio
             try
             {
                 Cursor.Current = Cursors.WaitCursor;
-                DataTable dt = Datastore.CreateAndLoadDatatable("t", "Select * From alcDBStatus");
+                Datastore.CreateAndLoadDatatable("t", "Select * From alcDBStatus");
             }
             catch (Exception e)
             {
@@ -780,7 +777,7 @@ namespace ixroVio
             {
             }
         }
-        #endregion // dbUpgradeV2_01_02
+        #endregion
         #endregion
     }
 }
